@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using Exchange365WS;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
+public class ExchangeCalendarService
+{
+	public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
+	{
+		var endpointUrl = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+		var httpsBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport)
+		{
+			Security =
+			{
+				Mode = BasicHttpSecurityMode.Transport,
+				Transport = {ClientCredentialType = HttpClientCredentialType.Basic},
+			},
+		};
+		var endpointAddress = new System.ServiceModel.EndpointAddress(endpointUrl);
+		
+		var serviceClient = new ExchangeServicePortTypeClient(httpsBinding, endpointAddress);
+		serviceClient.ClientCredentials.UserName.UserName = username;
+		serviceClient.ClientCredentials.UserName.Password = password;
+		
+		return GetItems(serviceClient, new CalendarViewType()
+		{
+			StartDate = from,
+			EndDate = to,
+			MaxEntriesReturned = 1000,
+			MaxEntriesReturnedSpecified = true,
+		});
+	}
+
+	private static IEnumerable<CalendarItemType> GetItems(ExchangeServicePortTypeClient client, CalendarViewType calendarView)
+	{
+		var request1 = new FindItemType();
+        
+		request1.ParentFolderIds = new DistinguishedFolderIdType[1] { new DistinguishedFolderIdType() };
+		((DistinguishedFolderIdType) request1.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
+
+		request1.ItemShape = new ItemResponseShapeType { BaseShape = DefaultShapeNamesType.Default };
+		request1.Traversal = ItemQueryTraversalType.Shallow;
+
+		request1.Item = calendarView;
+
+		var response = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, request1));
+
+		if (response.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
+		{
+			throw new Exception(string.Format(@"CalendarView request failed. ResponseCode {0}, message {1}",
+				response.FindItemResponse1.ResponseMessages.Items[0].ResponseCode,
+				response.FindItemResponse1.ResponseMessages.Items[0].MessageText));
+		}
+
+		var itemArray = (ArrayOfRealItemsType) ((FindItemResponseMessageType) response.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;
+
+		if (itemArray.Items == null)
+			return Enumerable.Empty<CalendarItemType>();
+
+		return itemArray.Items.Cast<CalendarItemType>();
+	}
+
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+using Finkit.ManicTime.Common.Win32.COM;
+
+namespace Plugins.AutoDeskInventor
+{
+    [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.ProcessCaption)]
+    public class InventorRetriever : DocumentRetreiverBase
+    {
+        private const uint RpcServerCallRetryLater = 0x8001010A;
+
+        private readonly Dictionary<string, DocumentInfo> _cachedDocumentInfo = new Dictionary<string, DocumentInfo>();
+
+        protected override bool CheckForProcess(ApplicationInfo application)
+        {
+            return string.Equals(application.ProcessName, "Inventor", StringComparison.CurrentCultureIgnoreCase);
+        }
+
+        private DocumentInfo GetDocument()
+        {
+            DocumentInfo documentInfo = null;
+            dynamic activeInventor = null;
+            try
+            {
+                activeInventor = MarshalEx.GetActiveObject("Inventor.Application");
+                var activeDocument = ReflectionDynamicWrapperExtension.DynamicInvoke(activeInventor).ActiveDocument;
+                var activeDocumentName = ReflectionDynamicWrapperExtension.DynamicInvoke(activeDocument).FullFileName;
+                if (string.IsNullOrEmpty(activeDocumentName))
+                {
+                    return null;
+                }
+
+                var documentInfo1 = new DocumentInfo();
+                documentInfo1.DocumentGroupName = Path.GetFileName(activeDocumentName);
+                documentInfo1.DocumentName = activeDocumentName;
+                documentInfo1.DocumentType = "InventorDocument";
+                documentInfo = documentInfo1;
+
+            }
+            finally
+            {
+                if (activeInventor != null)
+                {
+                    Marshal.ReleaseComObject(activeInventor);
+                }
+            }
+            return documentInfo;
+        }
+    }
+}
