@@ -20,6 +20,8 @@ namespace Plugins.AutoDeskInventor
             return string.Equals(application.ProcessName, "Inventor", StringComparison.CurrentCultureIgnoreCase);
         }
 
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application) => GetDocument();
+
         private DocumentInfo GetDocument()
         {
             DocumentInfo documentInfo = null;
