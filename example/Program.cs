@@ -1,4 +1,6 @@
 // The start: loads the plugins through the host stand-in's loader and runs one host action.
+using System.Globalization;
+using Finkit.ManicTime.Plugins.Activities;
 using Host;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
@@ -25,10 +27,38 @@ switch (args.FirstOrDefault())
             ? "no document"
             : $"{document.DocumentType}: {document.DocumentName} (group {document.DocumentGroupName})");
         return 0;
+    case "day" when args.Length == 3:
+        var (result, error) = loader.LoadDay(loader.ReadTimeline(args[1]), Date(args[2]));
+        if (error != null)
+        {
+            Console.WriteLine($"error: {error.Message}");
+            return 1;
+        }
+        Print(result.Activities);
+        return 0;
+    case "activities" when args.Length == 4:
+        Print(loader.FetchActivities(loader.ReadTimeline(args[1]), Date(args[2]), Date(args[3])));
+        return 0;
+    case "import" when args.Length == 4:
+        foreach (var e in loader.Import(loader.ReadTimeline(args[1]), Date(args[2]), Date(args[3])))
+            Console.WriteLine($"{e.StartTime:yyyy-MM-dd HH:mm} - {e.EndTime:yyyy-MM-dd HH:mm}  {e.DisplayName}");
+        return 0;
     default:
         Console.Error.WriteLine("""
             usage: example plugins
                    example document <process> <title> [<major version> [<process id> [<window handle>]]]
+                   example day <timeline.json> <yyyy-MM-dd>
+                   example activities <timeline.json> <from yyyy-MM-dd> <to yyyy-MM-dd>
+                   example import <timeline.json> <from yyyy-MM-dd> <to yyyy-MM-dd>
             """);
         return 2;
+}
+
+static DateOnly Date(string text) => DateOnly.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+
+static void Print(IEnumerable<Activity> activities)
+{
+    foreach (var a in activities)
+        Console.WriteLine($"{a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm}  {a.DisplayName}  " +
+            $"[{a.Group?.DisplayName} #{a.Group?.Color:X6}]{(a.IsActive ? "" : " (inactive)")}");
 }

@@ -1,5 +1,6 @@
 // Stand-in for the host's application settings: read from settings.json in the data folder,
 // changed with Set, and published to every subscriber as a new snapshot.
+using System.IO;
 using System.Text.Json;
 
 namespace Finkit.ManicTime.Shared.AppSettings
@@ -31,6 +32,8 @@ namespace Finkit.ManicTime.Shared.AppSettings
             lock (_values)
                 return new Snapshot(new Dictionary<string, object>(_values), _dataDir);
         }
+
+        public IGlobalAppSettingsSnapshot GetSnapshot(string scope, bool refresh) => GetSnapshot();
 
         public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> onChanged)
         {

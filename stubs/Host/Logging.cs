@@ -1,4 +1,6 @@
 // Stand-in for the host's application log: one line a message on Output (standard error).
+using System.IO;
+
 namespace Finkit.ManicTime.Shared.Logging
 {
     public static class ApplicationLog

@@ -1,7 +1,20 @@
 // Stand-in for the host's plugin loader: it registers the host's services, runs each plugin's
 // IServiceConfigurator, creates each [Plugin] class, and hands out what the plugins registered.
+using System.IO;
 using System.Reflection;
+using System.Text.Json;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Events;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Wpf;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -32,7 +45,19 @@ namespace Host
         private void LoadPlugins(string pluginDir, string dataDir)
         {
             var services = new ServiceCollection();
+            var timelineTypes = new TimelineTypeRegistry();
             services.AddSingleton(new GlobalAppSettings(dataDir));
+            services.AddSingleton<ITimelineTypeRegistry>(timelineTypes);
+            services.AddSingleton<ITimelineFactory>(timelineTypes);
+            services.AddSingleton<ITimelineEntityFactory>(timelineTypes);
+            services.AddSingleton<ISourceTypeRegistry, SourceTypeRegistry>();
+            services.AddSingleton<ITranslator, Translator>();
+            services.AddSingleton<IPE, PasswordStore>();
+            services.AddSingleton<TimelinesMessageClient>();
+            services.AddSingleton<AppSettingsProvider>();
+            services.AddSingleton<IActivityService, ActivityService>();
+            services.AddSingleton<ITimelineViewModelProvider>(sp => new TimelineViewModelProvider(timelineTypes, timelineTypes, sp));
+            services.AddSingleton<IGlobalPluginCollection>(sp => new GlobalPluginCollection(sp));
             using var hostServices = services.BuildServiceProvider();
 
             var plugins = Directory.GetFiles(pluginDir, "*Plugins.*.dll")
@@ -62,6 +87,13 @@ namespace Host
                     _loaded.Add($"plugin {type.FullName}");
                 }
 
+            foreach (var (types, context) in plugins)
+                foreach (var type in types.Where(t => Creatable(t) && typeof(ITimelinePluginEntryPoint).IsAssignableFrom(t)))
+                {
+                    ((ITimelinePluginEntryPoint)Create(_services, type, context)).Run(GlobalPlugins);
+                    _loaded.Add($"entry point {type.FullName}");
+                }
+
             DocumentRetreivers = _services.GetServices<IDocumentRetreiver>()
                 .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0)
                 .ToArray();
@@ -85,10 +117,82 @@ namespace Host
 
         private Func<T> Factory<T>() where T : notnull => () => _services.GetRequiredService<T>();
 
+        public GlobalAppSettings Settings => _services.GetRequiredService<GlobalAppSettings>();
+
+        public TimelineTypeRegistry TimelineTypes => (TimelineTypeRegistry)_services.GetRequiredService<ITimelineTypeRegistry>();
+
+        public SourceTypeRegistry SourceTypes => (SourceTypeRegistry)_services.GetRequiredService<ISourceTypeRegistry>();
+
+        public GlobalPluginCollection GlobalPlugins => (GlobalPluginCollection)_services.GetRequiredService<IGlobalPluginCollection>();
+
+        public TimelineViewModelProvider ViewModels => (TimelineViewModelProvider)_services.GetRequiredService<ITimelineViewModelProvider>();
+
         /// <summary>What loaded and what it registered, a line each.</summary>
         public IEnumerable<string> Describe()
-            => _loaded.Concat(DocumentRetreivers.Select(r =>
-                $"document retriever {r.GetType().FullName} (call order {r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0})"));
+            => _loaded
+                .Concat(DocumentRetreivers.Select(r =>
+                    $"document retriever {r.GetType().FullName} (call order {r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0})"))
+                .Concat(TimelineTypes.TimelineTypes.Select(t => $"timeline type {t.TypeName}: {t.GetDefaultDisplayName()}"))
+                .Concat(TimelineTypes.TimelineFactoryNames.Select(n => $"timeline factory {n}"))
+                .Concat(TimelineTypes.EntityFactoryNames.Select(n => $"entity factory {n}"))
+                .Concat(SourceTypes.SourceTypes.Select(t => $"source type {t.Name}: {t.GetDisplayName()}"))
+                .Concat(SourceTypes.DayViewLoaders.Select(l => $"day-view loader {l.Key}: {l.Value.GetType().FullName}"))
+                .Concat(SourceTypes.ActivityFetchers.Select(f => $"activity fetcher {f.Key}: {f.Value.GetType().FullName}"))
+                .Concat(SourceTypes.AddTimelineViewModelFactories.Keys.Select(k => $"add-timeline wizard {k}"))
+                .Concat(GlobalPlugins.RegisteredNames.Select(n => $"global plugin {n}"))
+                .Concat(ViewModels.Factories.Keys.Select(t => $"timeline views {t.FullName}"));
+
+        /// <summary>Reads a timeline file: {"type", "displayName", "sourceTypeName", "properties": {...}}. A property
+        /// that names a public property of the timeline's class sets it; the others go into its property bag.</summary>
+        public Timeline ReadTimeline(string path)
+        {
+            var json = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+            var type = json.GetProperty("type").GetString()!;
+            var timeline = TimelineTypes.Create(type, type);
+            if (json.TryGetProperty("displayName", out var displayName))
+                timeline.DisplayName = displayName.GetString();
+            if (json.TryGetProperty("sourceTypeName", out var sourceTypeName))
+                timeline.SourceTypeName = sourceTypeName.GetString();
+            if (json.TryGetProperty("properties", out var properties))
+                foreach (var property in properties.EnumerateObject())
+                {
+                    var member = timeline.GetType().GetProperties()
+                        .Where(p => p.CanWrite && string.Equals(p.Name, property.Name, StringComparison.OrdinalIgnoreCase))
+                        .MaxBy(p => p.DeclaringType == timeline.GetType());
+                    if (member is null)
+                        timeline.Properties[property.Name] = property.Value.Clone();
+                    else
+                        member.SetValue(timeline, property.Value.Deserialize(member.PropertyType));
+                }
+            return timeline;
+        }
+
+        /// <summary>The day view of one day: the registered day-view loader of the timeline's type, from the start
+        /// of the (shifted) day to its end; what it hands its callback first.</summary>
+        public (DayViewLoadResult Result, Exception Error) LoadDay(Timeline timeline, DateOnly date)
+        {
+            var shift = Settings.GetSnapshot().GetDayStartShift();
+            var done = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
+            SourceTypes.DayViewLoaders[timeline.TypeName].BeginLoad(
+                new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp },
+                date.DayNumber.AsStartDateTime(shift),
+                date.DayNumber.AsEndDateTime(shift),
+                (results, error) => done.TrySetResult((results.GetValueOrDefault(timeline), error)));
+            return done.Task.WaitAsync(TimeSpan.FromMinutes(2)).Result;
+        }
+
+        /// <summary>The activities of the days from to to, from the registered activity fetcher.</summary>
+        public Activity[] FetchActivities(Timeline timeline, DateOnly from, DateOnly to)
+            => SourceTypes.ActivityFetchers[timeline.TypeName].Enumerate(timeline, from.DayNumber, to.DayNumber, null, default).ToArray();
+
+        /// <summary>The events that the import factory supporting the timeline's source type imports.</summary>
+        public IList<IEvent> Import(Timeline timeline, DateOnly from, DateOnly to)
+        {
+            var factory = GlobalPlugins.GetAll<TimelineImportFactory>().First(f => f.Supports(timeline.SourceTypeName));
+            var import = (Task<IList<IEvent>>)factory.GetType().GetMethod("GetImportedEvents")!.Invoke(factory,
+                [timeline, new DateTimeOffset(from.ToDateTime(TimeOnly.MinValue)), new DateTimeOffset(to.ToDateTime(TimeOnly.MinValue))])!;
+            return import.GetAwaiter().GetResult();
+        }
 
         /// <summary>Asks the document retrievers in call order; one that throws is logged and passed over.</summary>
         public DocumentInfo GetDocument(ApplicationInfo application)
