@@ -160,7 +160,9 @@ namespace Host
                         .Where(p => p.CanWrite && string.Equals(p.Name, property.Name, StringComparison.OrdinalIgnoreCase))
                         .MaxBy(p => p.DeclaringType == timeline.GetType());
                     if (member is null)
-                        timeline.Properties[property.Name] = property.Value.Clone();
+                        timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String
+                            ? property.Value.GetString()
+                            : property.Value.Clone();
                     else
                         member.SetValue(timeline, property.Value.Deserialize(member.PropertyType));
                 }
