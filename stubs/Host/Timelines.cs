@@ -40,7 +40,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public TimelineType TimelineType { get; set; }
         public string TypeName { get; set; }
         public string GenericTypeName { get; set; }
-        public string TimelineKey { get; set; } = Guid.NewGuid().ToString();
         public string SourceTypeName { get; set; }
         public string SourceAddress { get; set; }
         public TimeSpan UpdateInterval { get; set; }
@@ -186,6 +185,5 @@ namespace Finkit.ManicTime.Plugins.Folders
 {
     public class Folder
     {
-        public string DisplayName { get; set; }
     }
 }
