@@ -18,7 +18,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     public static class OutlookCalendarImporter
     {
         public static Activity[] GetEvents(
-            List<ClientPlugins.Timelines.OutlookCalendar.OutlookCalendar> outlookCalendars,
+            IList<ClientPlugins.Timelines.OutlookCalendar.OutlookCalendar> outlookCalendars,
             bool useCategories,
             Func<Group> getNewGroup,
             Func<Activity> getNewActivity,

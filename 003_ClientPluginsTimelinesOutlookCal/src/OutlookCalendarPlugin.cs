@@ -1,10 +1,10 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.Log;
-using Finkit.ManicTime.Common.Security;
-using Finkit.ManicTime.Common.WebTopics;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.ActionAssistant;
 using Finkit.ManicTime.Plugins.Activities;
@@ -12,12 +12,9 @@ using Finkit.ManicTime.Plugins.Cache;
 using Finkit.ManicTime.Plugins.ClientIntegration;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Plugins.UserQueries;
 using Finkit.ManicTime.Plugins.Wpf;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Collections;
-using Finkit.ManicTime.Shared.Exceptions;
 using Finkit.ManicTime.Shared.Helpers;
 using System;
 using System.Timers;
@@ -35,6 +32,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             plugins.Register<SourceTimelineCacheClearerPluginLoader<OutlookCalendarTimeline>>();
             plugins.Register<AddOutlookCalendarSourceTimelineWizardPage>();
             plugins.Register<TimelineImportFactory, OutlookCalendarTimelineImportFactory>();
+            plugins.Get<ISourceTypeRegistry>().RegisterDayViewLoader("OutlookSource", plugins.Get<OutlookCalendarDayViewLoader>());
+            plugins.Get<ISourceTypeRegistry>().RegisterActivityFetcher("OutlookSource", plugins.Get<OutlookCalendarActivityFetcher>());
+            plugins.Get<ITimelineTypeRegistry>().RegisterTimelineFactory("OutlookSource", () => new OutlookCalendarTimeline());
             
             plugins.Get<ITimelineViewModelProvider>().Register<OutlookCalendarTimeline>(ctx => ctx.ActiveView switch
             {
@@ -43,7 +43,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     ctx.TimelineEntityFactory,
                     ctx.ScopeHost.GetRequiredService<GlobalAppSettings>())
                 {
-                    HelpTopic = WebTopic.HelpAddOutlookTimeline,
+                    HelpTopic = WebTopics.HelpAddOutlookTimeline,
                     EditedTimeline = ctx.Timeline
                 },
                 _ => throw new InvalidOperationException("Unknown view was requested")

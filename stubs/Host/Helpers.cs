@@ -39,6 +39,12 @@ namespace Finkit.ManicTime.Shared.Helpers
         public static int ToRgb(this string htmlColor) => htmlColor.ToArgb() & 0xFFFFFF;
     }
 
+    /// <summary>A colour (0xRRGGBB) picked at random, the same each time for the same seed.</summary>
+    public static class RandomColorGenerator
+    {
+        public static int GetRandomColor(string seed) => new Random(seed.Aggregate(17, (hash, c) => unchecked(hash * 31 + c))).Next(0x1000000);
+    }
+
     public static class SharedDateTimeHelper
     {
         public static string FormatIso8601(DateTimeOffset time) => time.ToString("o");

@@ -2,12 +2,11 @@ using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.WebTopics;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Plugins.Wpf.Viewing;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
@@ -106,7 +105,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             Name = Translation.Current["New Outlook source"];
             Title = Translation.Current["New Outlook source"];
             UpdateInterval = "300";
-            HelpTopic = WebTopic.HelpAddOutlookTimeline;
+            HelpTopic = WebTopics.HelpAddOutlookTimeline;
             UseCategories = true;
         }
 
