@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace Plugins.CustomTitle
 {
@@ -43,6 +44,33 @@ namespace Plugins.CustomTitle
                 Init();
         }
 
+        // Flag: the jump lists could be read, so the answer may be cached (a missing path then counts as a retry).
+        public (string? Path, bool Flag) GetRecentFilePathDocument(string title, int processId)
+        {
+            try
+            {
+                lock (lockObj)
+                {
+                    var hashCode = processId.GetHashCode();
+                    var automaticDestination = GetAutoDestFromCacheEntry(hashCode);
+                    var recentEntry = automaticDestination is null
+                        ? TryGetRecentEntryFor(title)
+                        : TryGetRecentEntryFor(automaticDestination, title);
+
+                    if (recentEntry.AppId is null || recentEntry.Timestamp < DateTimeOffset.Now.Subtract(maxAutoDestAge))
+                        return (null, true);
+
+                    lruCache.Add(hashCode, recentEntry.AppId);
+                    return (recentEntry.Path, true);
+                }
+            }
+            catch (Exception exception)
+            {
+                ApplicationLog.WriteError(exception);
+                return (null, false);
+            }
+        }
+
         private (string? AppId, string? Path, DateTimeOffset? Timestamp) TryGetRecentEntryFor(string containingText)
         {
             RefreshAutoDestinations();
@@ -52,6 +80,7 @@ namespace Plugins.CustomTitle
         private (string? AppId, string? Path, DateTimeOffset? Timestamp) TryGetRecentEntryFor(AutomaticDestinationWithTimestamp automaticDestination, string containingText)
         {
             RefreshAutoDestinations(automaticDestination);
+            automaticDestination = _automaticDestinations.GetValueOrDefault(automaticDestination.AutomaticDestination.AppId.AppId) ?? automaticDestination;
 
             var recentEntry = FindRecentEntryInAutoDestinations(containingText, automaticDestination);
             if (!ObjectExtensions.IsNull(recentEntry))
