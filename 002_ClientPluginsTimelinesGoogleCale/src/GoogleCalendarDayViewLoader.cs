@@ -47,12 +47,12 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
 							fromLocalTime,
 							toLocalTime);
 
-						onLoadComplete([timeline].ToDictionary(a => a, _ => new DayViewLoadResult(events, [], null)),
+						onLoadComplete(new[] { timeline }.ToDictionary(a => a, _ => new DayViewLoadResult(events, [], null)),
 							null);
 					}
 					catch (Exception e)
 					{
-						onLoadComplete([timeline].ToDictionary(a => a, _ => (DayViewLoadResult)null), e);
+						onLoadComplete(new[] { timeline }.ToDictionary(a => a, _ => (DayViewLoadResult)null), e);
 					}
 				}
 			}

@@ -3,26 +3,20 @@ using System.Drawing;
 using System.Linq;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.TimelinePanes;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Plugins.Utility;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
-using Finkit.ManicTime.Shared.DayViewDates;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
-using Finkit.ManicTime.Shared.Plugins.Settings;
-using Finkit.ManicTime.Shared.Plugins.Timelines;
-using Finkit.ManicTime.Shared.Plugins.Utility;
 using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using Finkit.ManicTime.Shared.Time;
 using ManicTime;
 using ManicTime.GoogleCalendar;
-using ManicTime.GoogleCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 using Color = System.Windows.Media.Color;
 
@@ -93,6 +87,27 @@ public class GoogleCalendarPlugin
     public const string TimelineTypeName = "ManicTime/GoogleCalendar";
     
     private const string DisplayNameKey = "ManicTime.Plugin.GoogleCalendar.Name";
+
+    public GoogleCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        PluginContext pluginContext,
+        GoogleCalendarDayViewLoader loader,
+        Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+        GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(DisplayNameKey)).WithAllowMultipleInstances();
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new GoogleCalendarTimeline(timelineType, TimelineTypeName, "", timeline => timeline.TimelineType.GetDefaultDisplayName()));
+        timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName, () => new SingleGroupActivity());
+
+        sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddGoogleCalendarTimelineViewModel);
+        sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, googleCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(DisplayNameKey), 8).WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+    }
 }
 
 public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
@@ -110,5 +125,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -6,7 +6,7 @@
  * then kept in CalendarColors. List entries become WPF items with brushes.
  */
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
@@ -123,6 +123,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             return new CalendarService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credentials,
+                BaseUri = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URI") ?? "https://www.googleapis.com/calendar/v3/",
                 ApplicationName = "ManicTime GoogleCalendar Timeline"
             });
         }
