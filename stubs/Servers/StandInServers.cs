@@ -9,6 +9,7 @@ public static class StandInServers
     {
         var app = WebApplication.CreateBuilder(args).Build();
         var data = JsonDocument.Parse(File.ReadAllText(dataFile)).RootElement.Clone();
+        if (data.TryGetProperty("google", out var google)) app.MapGoogleCalendar(google);
         return app;
     }
 }
