@@ -48,7 +48,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                 {
                     var activities = ExchangeCalendarService.GetActivities(
                         cxt,
-                        timeline, fromLocalTime, toLocalTime.AddDays(1), null, default, svc, repo, cfg,
+                        timeline, fromLocalTime, toLocalTime, null, default, svc, repo, cfg,
                         () => timelineEntityFactory.Create<Group>(timeline),
                         () => timelineEntityFactory.Create<Activity>(timeline));
                     dayViewLoadResults[timeline] =

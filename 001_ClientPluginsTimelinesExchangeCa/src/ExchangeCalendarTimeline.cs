@@ -4,6 +4,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 public class ExchangeCalendarTimeline : Timeline
 {
+    public const string LegacyUsernameKey = "username";
+    public const string LegacyEncryptedPasswordKey = "encrypted_password";
+
     public int Color
     {
         get => GetPropertyValueOrDefault<int>("color");

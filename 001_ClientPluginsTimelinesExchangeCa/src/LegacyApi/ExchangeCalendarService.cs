@@ -3,10 +3,44 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using Exchange365WS;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 public class ExchangeCalendarService
 {
+	public static Activity[] GetActivities(Office365Credentials credentials, Timeline timeline, DateTime from, DateTime to, string query,
+		DefaultNodeBehavior defaultNodeBehavior, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings,
+		Func<Group> getNewGroup, Func<Activity> getNewActivity)
+	{
+		var exchangeCalendarTimeline = (ExchangeCalendarTimeline) timeline;
+		if (exchangeCalendarTimeline.AccessToken != null)
+			credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+
+		return ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, getNewGroup, getNewActivity, from, to, office365CalendarService,
+			ipe.Decrypt, globalAppSettings.GetSnapshot().GetDayStartShift());
+	}
+
+	public static IEnumerable<Activity> GetActivities(Office365Credentials credentials, Timeline timeline, int startDate, int endDate, string query,
+		DefaultNodeBehavior defaultNodeBehavior, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings,
+		Func<Group> getNewGroup, Func<Activity> getNewActivity)
+	{
+		TimeSpan dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+
+		for (var day = endDate; day >= startDate; day--)
+		{
+			foreach (var activity in GetActivities(credentials, timeline, day.AsStartDateTime(dayStartShift), day.AsEndDateTime(dayStartShift),
+				query, defaultNodeBehavior, office365CalendarService, ipe, globalAppSettings, getNewGroup, getNewActivity))
+				yield return activity;
+		}
+	}
+
 	public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
 	{
 		var endpointUrl = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");

@@ -8,7 +8,6 @@ using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Common.Paths;
-using Finkit.ManicTime.Common.Text;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -209,8 +208,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     IsRefreshing = true;
                     cancellationTokenSource = new CancellationTokenSource();
                     ShowCancelButton = true;
-                    await authentication.RefreshTokenSilentlyAsync(interactive: silent == false,
-                        cancelationToken: cancellationTokenSource.Token).ConfigureAwait(false);
+                    await authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: silent == false,
+                        cancellationToken: cancellationTokenSource.Token).ConfigureAwait(false);
 
                     await GetCalendarList().ConfigureAwait(false);
 
