@@ -133,6 +133,11 @@ public static class ExchangeCalendarImporter
                 continue;
             }
 
+            if (!item.IsAllDayEvent && (item.End.ToLocalTime() <= from || item.Start.ToLocalTime() >= to))
+            {
+                continue;
+            }
+
             var activity = getNewActivity();
             activity.SourceId = item.ItemId.Id;
 

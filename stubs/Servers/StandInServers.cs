@@ -10,6 +10,7 @@ public static class StandInServers
         var app = WebApplication.CreateBuilder(args).Build();
         var data = JsonDocument.Parse(File.ReadAllText(dataFile)).RootElement.Clone();
         app.MapGraph(data);
+        app.MapEws(data);
         return app;
     }
 }

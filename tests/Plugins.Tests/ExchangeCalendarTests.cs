@@ -19,13 +19,14 @@ public class ExchangeCalendarTests : HostFixture
         TimeZoneInfo.ClearCachedData();
     }
 
-    private Timeline Timeline(string properties)
+    private Timeline Timeline(string properties, string scheme = "http")
     {
         if (_server == null)
         {
-            _server = StandInServers.Build(Path.Combine(AppContext.BaseDirectory, "Data", "exchange.json"), ["--urls", "http://127.0.0.1:0"]);
+            _server = StandInServers.Build(Path.Combine(AppContext.BaseDirectory, "Data", "exchange.json"), ["--urls", $"{scheme}://127.0.0.1:0"]);
             _server.StartAsync().Wait();
             Environment.SetEnvironmentVariable("GRAPH_BASE_URI", _server.Urls.First());
+            Environment.SetEnvironmentVariable("EWS_URI", _server.Urls.First() + "/EWS/Exchange.asmx");
         }
         var file = Path.Combine(DataDir, "timeline.json");
         File.WriteAllText(file, """{"type": "ManicTime/ExchangeCalendar", "properties": {""" + properties + "}}");
@@ -99,10 +100,42 @@ public class ExchangeCalendarTests : HostFixture
         Assert.Contains(message, error.ToString());
     }
 
+    private Timeline EwsTimeline(string password) => Timeline($"""  "username": "me@example.com", "encrypted_password": "{password}" """, "https");
+
+    [Fact]
+    public void Ews_day_view_and_activities_show_the_exchange_items()
+    {
+        var timeline = EwsTimeline("c2VjcmV0");
+
+        var (result, error) = Loader.LoadDay(timeline, new DateOnly(2026, 3, 2));
+
+        Assert.Null(error);
+        Assert.Equal(["02 00:00-02 01:00 Night [Exchange #4286F4]", "02 00:00-03 00:00 Off [Exchange #4286F4] inactive",
+            "02 09:00-02 10:00 Review (Room 2) (Red, Blue) [Exchange #4286F4]"], Lines(result.Activities));
+        Assert.Equal(["01 23:00-02 00:00 Night [Exchange #4286F4]", "02 00:00-02 01:00 Night [Exchange #4286F4]",
+            "02 09:00-02 10:00 Review (Room 2) (Red, Blue) [Exchange #4286F4]", "02 00:00-03 00:00 Off [Exchange #4286F4] inactive",
+            "03 09:00-03 10:00 Later [Exchange #4286F4]"], Lines(Loader.FetchActivities(timeline, new(2026, 3, 1), new(2026, 3, 3))));
+    }
+
+    [Theory]
+    [InlineData("d3Jvbmc=", 1, "unauthorized")]
+    [InlineData("c2VjcmV0", -3, "ResponseCode ErrorCalendarEndDateIsEarlierThanStartDate, message EndDate is earlier than StartDate")]
+    public void Ews_errors_reach_the_loader_callback(string password, int days, string message)
+    {
+        var timeline = EwsTimeline(password);
+        var done = new TaskCompletionSource<Exception>();
+
+        Loader.SourceTypes.DayViewLoaders[timeline.TypeName].BeginLoad(new() { [timeline] = 0 }, new(2026, 3, 2), new DateTime(2026, 3, 2).AddDays(days),
+            (_, e) => done.SetResult(e));
+
+        Assert.Contains(message, done.Task.Result.Message);
+    }
+
     public override void Dispose()
     {
         _server?.StopAsync().Wait();
         Environment.SetEnvironmentVariable("GRAPH_BASE_URI", null);
+        Environment.SetEnvironmentVariable("EWS_URI", null);
         Environment.SetEnvironmentVariable("TZ", _tz);
         TimeZoneInfo.ClearCachedData();
         base.Dispose();

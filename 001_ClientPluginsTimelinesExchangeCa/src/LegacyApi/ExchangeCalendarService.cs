@@ -43,7 +43,7 @@ public class ExchangeCalendarService
 
 	public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
 	{
-		var endpointUrl = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+		var endpointUrl = new Uri(Environment.GetEnvironmentVariable("EWS_URI") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
 		var httpsBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport)
 		{
 			Security =
