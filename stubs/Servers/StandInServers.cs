@@ -9,6 +9,8 @@ public static class StandInServers
     {
         var app = WebApplication.CreateBuilder(args).Build();
         var data = JsonDocument.Parse(File.ReadAllText(dataFile)).RootElement.Clone();
+        app.MapGraph(data);
+        app.MapEws(data);
         if (data.TryGetProperty("google", out var google)) app.MapGoogleCalendar(google);
         return app;
     }
