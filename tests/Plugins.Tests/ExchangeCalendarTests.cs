@@ -29,25 +29,27 @@ public class ExchangeCalendarTests : HostFixture
             Environment.SetEnvironmentVariable("EWS_URI", _server.Urls.First() + "/EWS/Exchange.asmx");
         }
         var file = Path.Combine(DataDir, "timeline.json");
-        File.WriteAllText(file, """{"type": "ManicTime/ExchangeCalendar", "properties": {""" + properties + "}}");
+        File.WriteAllText(file, $$"""{"type": "{{Type}}", "properties": {""" + properties + "}}");
         return Loader.ReadTimeline(file);
     }
 
     private static string[] Lines(IEnumerable<Activity> activities) => activities.Select(a =>
         $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.DisplayName} [{a.Group.DisplayName} #{a.Group.Color:X6}]{(a.IsActive ? "" : " inactive")}").ToArray();
 
+    private const string Type = ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
+
     [Fact]
     public void Load_registers_the_exchange_timeline()
     {
         var lines = Loader.Describe().ToArray();
         foreach (var line in new[] { "configurator ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPluginServiceConfigurator",
-                     "plugin ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin", "timeline factory ManicTime/ExchangeCalendar",
-                     "entity factory ManicTime/ExchangeCalendar: SingleGroupActivity", "add-timeline wizard ManicTime/ExchangeCalendar",
-                     "day-view loader ManicTime/ExchangeCalendar: ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarDayViewLoader",
-                     "activity fetcher ManicTime/ExchangeCalendar: ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarActivityFetcher" })
+                     "plugin ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin", $"timeline factory {Type}",
+                     $"entity factory {Type}: SingleGroupActivity", $"add-timeline wizard {Type}",
+                     $"day-view loader {Type}: ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarDayViewLoader",
+                     $"activity fetcher {Type}: ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarActivityFetcher" })
             Assert.Contains(line, lines);
-        Assert.Contains(lines, l => l.StartsWith("timeline type ManicTime/ExchangeCalendar"));
-        Assert.Contains(lines, l => l.StartsWith("source type ManicTime/ExchangeCalendar"));
+        Assert.Contains(lines, l => l.StartsWith($"timeline type {Type}"));
+        Assert.Contains(lines, l => l.StartsWith($"source type {Type}"));
     }
 
     [Theory]
