@@ -4,10 +4,10 @@
 // EWS answers to a CalendarView whose end date is before its start date.
 //   "ews": {"user", "password", "items": [{"id", "subject", "location", "categories", "isAllDayEvent",
 //           "start", "end" (ISO 8601, UTC)}]}
-using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
+using static Servers.StandInServers;
 
 namespace Servers;
 
@@ -17,10 +17,8 @@ public static class Ews
     private static readonly XNamespace M = "http://schemas.microsoft.com/exchange/services/2006/messages";
     private static readonly XNamespace T = "http://schemas.microsoft.com/exchange/services/2006/types";
 
-    public static WebApplication MapEws(this WebApplication app, JsonElement data)
+    public static void MapEws(this WebApplication app, JsonElement ews)
     {
-        if (!data.TryGetProperty("ews", out var ews))
-            return app;
         var basic = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(
             $"{ews.GetProperty("user").GetString()}:{ews.GetProperty("password").GetString()}"));
 
@@ -54,7 +52,6 @@ public static class Ews
                     new XElement(M + "ResponseMessages", message))));
             return Results.Content(envelope.ToString(SaveOptions.DisableFormatting), "text/xml; charset=utf-8");
         });
-        return app;
     }
 
     private static XElement Message(string responseClass, string responseCode, string text, XElement rootFolder)
@@ -73,8 +70,4 @@ public static class Ews
         new XElement(T + "End", item.GetProperty("end").GetString()),
         new XElement(T + "IsAllDayEvent", item.TryGetProperty("isAllDayEvent", out var allDay) && allDay.GetBoolean()),
         item.TryGetProperty("location", out var location) ? new XElement(T + "Location", location.GetString()) : null);
-
-    /// <summary>An xs:dateTime as EWS reads it: UTC where it carries no offset.</summary>
-    private static DateTime Utc(string time)
-        => DateTimeOffset.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal).UtcDateTime;
 }

@@ -11,10 +11,8 @@ namespace Servers;
 
 public static class Graph
 {
-    public static WebApplication MapGraph(this WebApplication app, JsonElement data)
+    public static void MapGraph(this WebApplication app, JsonElement graph)
     {
-        if (!data.TryGetProperty("graph", out var graph))
-            return app;
         var calendars = graph.GetProperty("calendars").EnumerateArray().ToArray();
         var pageSize = graph.TryGetProperty("pageSize", out var size) ? size.GetInt32() : 10;
 
@@ -38,7 +36,7 @@ public static class Graph
             var calendar = calendars.FirstOrDefault(c => c.GetProperty("id").GetString() == id);
             if (calendar.ValueKind == JsonValueKind.Undefined)
                 return Results.NotFound();
-            var (from, to) = (Utc(request.Query["startDateTime"]), Utc(request.Query["endDateTime"]));
+            var (from, to) = (StandInServers.Utc(request.Query["startDateTime"]), StandInServers.Utc(request.Query["endDateTime"]));
             var skip = int.TryParse(request.Query["$skip"], out var s) ? s : 0;
             var events = calendar.GetProperty("events").EnumerateArray()
                 .Where(e => Utc(e.GetProperty("end")) > from && Utc(e.GetProperty("start")) < to)
@@ -54,12 +52,7 @@ public static class Graph
         });
 
         me.MapGet("/mailboxSettings", () => Results.Json(new { timeZone = graph.GetProperty("timeZone").GetString() }));
-        return app;
     }
-
-    /// <summary>A query time as Graph reads it: ISO 8601, UTC where it carries no offset.</summary>
-    private static DateTime Utc(string time)
-        => DateTimeOffset.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal).UtcDateTime;
 
     /// <summary>A Graph dateTimeTimeZone as UTC.</summary>
     private static DateTime Utc(JsonElement time)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Servers;
@@ -9,9 +10,13 @@ public static class StandInServers
     {
         var app = WebApplication.CreateBuilder(args).Build();
         var data = JsonDocument.Parse(File.ReadAllText(dataFile)).RootElement.Clone();
-        app.MapGraph(data);
-        app.MapEws(data);
+        if (data.TryGetProperty("graph", out var graph)) app.MapGraph(graph);
+        if (data.TryGetProperty("ews", out var ews)) app.MapEws(ews);
         if (data.TryGetProperty("google", out var google)) app.MapGoogleCalendar(google);
         return app;
     }
+
+    /// <summary>A request's ISO 8601 time (Graph's query, EWS's xs:dateTime): UTC where it carries no offset.</summary>
+    internal static DateTime Utc(string time)
+        => DateTimeOffset.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal).UtcDateTime;
 }
