@@ -2,8 +2,6 @@ using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
-using Microsoft.AspNetCore.Builder;
-using Servers;
 
 namespace Plugins.Tests;
 
@@ -11,7 +9,7 @@ public class ExchangeCalendarTests : HostFixture
 {
     private const string Token = """ "access_token": "graph-token", "valid_until_utc": "2999-01-01T00:00:00Z", "serialized_token_cache": [1] """;
     private readonly string? _tz = Environment.GetEnvironmentVariable("TZ");
-    private WebApplication? _server;
+    private string? _server;
 
     public ExchangeCalendarTests()
     {
@@ -23,10 +21,9 @@ public class ExchangeCalendarTests : HostFixture
     {
         if (_server == null)
         {
-            _server = StandInServers.Build(Path.Combine(AppContext.BaseDirectory, "Data", "exchange.json"), ["--urls", $"{scheme}://127.0.0.1:0"]);
-            _server.StartAsync().Wait();
-            Environment.SetEnvironmentVariable("GRAPH_BASE_URI", _server.Urls.First());
-            Environment.SetEnvironmentVariable("EWS_URI", _server.Urls.First() + "/EWS/Exchange.asmx");
+            _server = StartServers(Path.Combine(AppContext.BaseDirectory, "Data", "exchange.json"), scheme);
+            Environment.SetEnvironmentVariable("GRAPH_BASE_URI", _server);
+            Environment.SetEnvironmentVariable("EWS_URI", _server + "/EWS/Exchange.asmx");
         }
         var file = Path.Combine(DataDir, "timeline.json");
         File.WriteAllText(file, $$"""{"type": "{{Type}}", "properties": {""" + properties + "}}");
@@ -135,7 +132,6 @@ public class ExchangeCalendarTests : HostFixture
 
     public override void Dispose()
     {
-        _server?.StopAsync().Wait();
         Environment.SetEnvironmentVariable("GRAPH_BASE_URI", null);
         Environment.SetEnvironmentVariable("EWS_URI", null);
         Environment.SetEnvironmentVariable("TZ", _tz);

@@ -1,15 +1,12 @@
 using ClientPlugins.Timelines.GoogleCalendar;
 using System.Net;
 using Google;
-using Microsoft.AspNetCore.Builder;
-using Servers;
 
 namespace Plugins.Tests;
 
 public class GoogleCalendarTests : HostFixture
 {
     private const string Type = GoogleCalendarPlugin.TimelineTypeName;
-    private readonly WebApplication _server;
 
     public GoogleCalendarTests()
     {
@@ -30,9 +27,7 @@ public class GoogleCalendarTests : HostFixture
         var store = Directory.CreateDirectory(Path.Combine(DataDir, "Plugins", "ClientPlugins.Timelines.GoogleCalendar")).FullName;
         File.WriteAllText(Path.Combine(store, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-k1"),
             """{"access_token": "t1", "token_type": "Bearer", "expires_in": 3600, "IssuedUtc": "2100-01-01T00:00:00Z"}""");
-        _server = StandInServers.Build(data, ["--urls", "http://127.0.0.1:0"]);
-        _server.StartAsync().Wait();
-        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URI", _server.Urls.First() + "/calendar/v3/");
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URI", StartServers(data) + "/calendar/v3/");
     }
 
     private GoogleCalendarTimeline Timeline(params string[] calendars)
@@ -95,11 +90,5 @@ public class GoogleCalendarTests : HostFixture
 
         Assert.Null(result);
         Assert.Equal(HttpStatusCode.NotFound, Assert.IsType<GoogleApiException>(error.InnerException).HttpStatusCode);
-    }
-
-    public override void Dispose()
-    {
-        _server.DisposeAsync().AsTask().Wait();
-        base.Dispose();
     }
 }

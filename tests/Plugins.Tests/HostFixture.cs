@@ -1,6 +1,8 @@
 using System.Runtime.CompilerServices;
 using Finkit.ManicTime.Shared.Logging;
 using Host;
+using Microsoft.AspNetCore.Builder;
+using Servers;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -13,6 +15,7 @@ public abstract class HostFixture : IDisposable
     protected readonly string AppDataDir = Directory.CreateTempSubdirectory("app-data").FullName;
     protected readonly StringWriter Log = new();
     private PluginLoader _loader;
+    private WebApplication _server;
 
     protected HostFixture()
     {
@@ -22,8 +25,17 @@ public abstract class HostFixture : IDisposable
 
     protected PluginLoader Loader => _loader ??= PluginLoader.Load(AppContext.BaseDirectory, DataDir);
 
+    /// <summary>Starts the stand-in servers on a data file, on a free loopback port; answers their address.</summary>
+    protected string StartServers(string dataFile, string scheme = "http")
+    {
+        _server = StandInServers.Build(dataFile, ["--urls", $"{scheme}://127.0.0.1:0"]);
+        _server.StartAsync().Wait();
+        return _server.Urls.First();
+    }
+
     public virtual void Dispose()
     {
+        _server?.DisposeAsync().AsTask().Wait();
         _loader?.Dispose();
         ApplicationLog.Output = Console.Error;
     }
