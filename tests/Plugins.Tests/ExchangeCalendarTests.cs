@@ -49,6 +49,15 @@ public class ExchangeCalendarTests : HostFixture
         Assert.Contains(lines, l => l.StartsWith($"source type {Type}"));
     }
 
+    [Fact]
+    public void Wizard_view_markup_is_compiled_into_the_plugin_assembly()
+    {
+        var assembly = typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly;
+        using var resources = new System.Resources.ResourceReader(assembly.GetManifestResourceStream(assembly.GetName().Name + ".g.resources")!);
+
+        Assert.Contains("wizard/addexchangecalendarsourcetimelineview.baml", resources.Cast<System.Collections.DictionaryEntry>().Select(e => e.Key));
+    }
+
     [Theory]
     [InlineData("""["c2", "c3"]""", "02 00:00-02 02:00 Late shift [Work #FF8800]", "02 09:00-02 09:30 Standup (Room 1) (Blue) [Work #FF8800]",
         "02 00:00-03 00:00 Holiday [Holidays #00AA00] inactive")]

@@ -186,7 +186,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                                 : State.EditedTimeline.DisplayName);
                 UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
 
-                if (timeline.AccessToken == null)
+                if (timeline.AccessToken != null)
                     credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
 
                 silent = true;
