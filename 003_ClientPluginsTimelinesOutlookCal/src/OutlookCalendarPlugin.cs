@@ -32,9 +32,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             plugins.Register<SourceTimelineCacheClearerPluginLoader<OutlookCalendarTimeline>>();
             plugins.Register<AddOutlookCalendarSourceTimelineWizardPage>();
             plugins.Register<TimelineImportFactory, OutlookCalendarTimelineImportFactory>();
-            plugins.Get<ISourceTypeRegistry>().RegisterDayViewLoader("OutlookSource", plugins.Get<OutlookCalendarDayViewLoader>());
-            plugins.Get<ISourceTypeRegistry>().RegisterActivityFetcher("OutlookSource", plugins.Get<OutlookCalendarActivityFetcher>());
-            plugins.Get<ITimelineTypeRegistry>().RegisterTimelineFactory("OutlookSource", () => new OutlookCalendarTimeline());
+            plugins.Get<ISourceTypeRegistry>().RegisterDayViewLoader(OutlookCalendarHistoryLog.SourceTypeName, plugins.Get<OutlookCalendarDayViewLoader>());
+            plugins.Get<ISourceTypeRegistry>().RegisterActivityFetcher(OutlookCalendarHistoryLog.SourceTypeName, plugins.Get<OutlookCalendarActivityFetcher>());
+            plugins.Get<ITimelineTypeRegistry>().RegisterTimelineFactory(OutlookCalendarHistoryLog.SourceTypeName, () => new OutlookCalendarTimeline());
             
             plugins.Get<ITimelineViewModelProvider>().Register<OutlookCalendarTimeline>(ctx => ctx.ActiveView switch
             {

@@ -40,6 +40,13 @@ namespace Finkit.ManicTime.Plugins
         public T Get<T>() where T : class
             => GetAll<T>().FirstOrDefault() ?? ActivatorUtilities.GetServiceOrCreateInstance<T>(services);
 
+        /// <summary>Creates what is registered and not yet created, as the host does when it starts.</summary>
+        public void CreateAll()
+        {
+            foreach (var (_, instance) in _registered)
+                _ = instance.Value;
+        }
+
         public IEnumerable<T> GetAll<T>() => _registered.Where(r => r.Service == typeof(T)).Select(r => (T)r.Instance.Value);
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the host's plugin loader: it registers the host's services, runs each plugin's
-// IServiceConfigurator, creates each [Plugin] class, and hands out what the plugins registered.
+// IServiceConfigurator, creates each [Plugin] class, runs each timeline entry point and creates the
+// global plugins it registered, and hands out what the plugins registered.
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
@@ -91,6 +92,7 @@ namespace Host
                 foreach (var type in types.Where(t => Creatable(t) && typeof(ITimelinePluginEntryPoint).IsAssignableFrom(t)))
                 {
                     ((ITimelinePluginEntryPoint)Create(_services, type, context)).Run(GlobalPlugins);
+                    GlobalPlugins.CreateAll();
                     _loaded.Add($"entry point {type.FullName}");
                 }
 

@@ -28,7 +28,7 @@ public class OutlookCalendarTests : HostFixture
         foreach (var line in new[] { "entry point ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin", "timeline factory OutlookSource",
             "day-view loader OutlookSource: ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarDayViewLoader",
             "activity fetcher OutlookSource: ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarActivityFetcher",
-            "global plugin AddOutlookCalendarSourceTimelineWizardPage", "global plugin TimelineImportFactory", "global plugin OverlappingEventsProcessor",
+            "global plugin AddOutlookCalendarSourceTimelineWizardPage", "source type OutlookSource: AddOutlookCalendarTimeline", "global plugin TimelineImportFactory", "global plugin OverlappingEventsProcessor",
             "timeline views ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarTimeline" })
             Assert.Contains(line, lines);
     }

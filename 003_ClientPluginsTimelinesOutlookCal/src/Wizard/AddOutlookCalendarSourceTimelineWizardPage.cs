@@ -1,18 +1,16 @@
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.Localization;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 {
     /// <summary>
-    /// The Outlook source on the host's add-timeline wizard; its page is the view model's "add-source-wizard" view.
+    /// Puts the Outlook source on the host's add-timeline wizard; its page is the view model's "add-source-wizard" view.
     /// </summary>
-    public class AddOutlookCalendarSourceTimelineWizardPage : SourceType
+    public class AddOutlookCalendarSourceTimelineWizardPage
     {
-        public AddOutlookCalendarSourceTimelineWizardPage()
-            : base(OutlookCalendarHistoryLog.SourceTypeName, () => Translation.Current["Outlook"], 8)
+        public AddOutlookCalendarSourceTimelineWizardPage(ITranslator translator, ISourceTypeRegistry sourceTypeRegistry)
         {
-            WithHelpTopic(WebTopics.HelpAddOutlookTimeline);
+            sourceTypeRegistry.RegisterSourceType(new SourceType(OutlookCalendarHistoryLog.SourceTypeName, () => translator.GetTranslation("AddOutlookCalendarTimeline"), 8).WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
         }
     }
 }
