@@ -31,11 +31,10 @@ namespace Host
         private readonly List<object> _plugins = [];
         private ServiceProvider _services;
 
-        public IServiceProvider Services => _services;
-
         public IReadOnlyList<IDocumentRetreiver> DocumentRetreivers { get; private set; } = [];
 
-        /// <summary>Loads the plugin assemblies (Plugins.*.dll, ClientPlugins.*.dll) of a folder.</summary>
+        /// <summary>Loads the plugin assemblies of a folder: the Plugins.*.dll and ClientPlugins.*.dll that hold a
+        /// configurator, a [Plugin] class or a timeline entry point.</summary>
         public static PluginLoader Load(string pluginDir, string dataDir)
         {
             var loader = new PluginLoader();
@@ -65,10 +64,13 @@ namespace Host
                 .Where(f => Path.GetFileName(f).StartsWith("Plugins.") || Path.GetFileName(f).StartsWith("ClientPlugins."))
                 .OrderBy(f => f, StringComparer.Ordinal)
                 .Select(f => Assembly.Load(AssemblyName.GetAssemblyName(f)))
-                .Select(a => (Types: LoadableTypes(a), Context: new PluginContext(
-                    new PluginSpec(a.GetName().Name!),
-                    Path.GetDirectoryName(a.Location)!,
-                    Path.Combine(dataDir, "Plugins", a.GetName().Name!))))
+                .Select(a => (Assembly: a, Types: LoadableTypes(a)))
+                .Where(p => p.Types.Any(t => Creatable(t) && (typeof(IServiceConfigurator).IsAssignableFrom(t)
+                    || t.IsDefined(typeof(PluginAttribute)) || typeof(ITimelinePluginEntryPoint).IsAssignableFrom(t))))
+                .Select(p => (p.Types, Context: new PluginContext(
+                    new PluginSpec(),
+                    Path.GetDirectoryName(p.Assembly.Location)!,
+                    Path.Combine(dataDir, "Plugins", p.Assembly.GetName().Name!))))
                 .ToArray();
 
             foreach (var (types, context) in plugins)
@@ -189,12 +191,12 @@ namespace Host
         public Activity[] FetchActivities(Timeline timeline, DateOnly from, DateOnly to)
             => SourceTypes.ActivityFetchers[timeline.TypeName].Enumerate(timeline, from.DayNumber, to.DayNumber, null, default).ToArray();
 
-        /// <summary>The events that the import factory supporting the timeline's source type imports.</summary>
+        /// <summary>The events of the days from to to that the import factory supporting the timeline's source type imports.</summary>
         public IList<IEvent> Import(Timeline timeline, DateOnly from, DateOnly to)
         {
             var factory = GlobalPlugins.GetAll<TimelineImportFactory>().First(f => f.Supports(timeline.SourceTypeName));
             var import = (Task<IList<IEvent>>)factory.GetType().GetMethod("GetImportedEvents")!.Invoke(factory,
-                [timeline, new DateTimeOffset(from.ToDateTime(TimeOnly.MinValue)), new DateTimeOffset(to.ToDateTime(TimeOnly.MinValue))])!;
+                [timeline, new DateTimeOffset(from.ToDateTime(TimeOnly.MinValue)), new DateTimeOffset(to.AddDays(1).ToDateTime(TimeOnly.MinValue))])!;
             return import.GetAwaiter().GetResult();
         }
 

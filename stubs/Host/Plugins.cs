@@ -9,11 +9,8 @@ namespace Finkit.ManicTime.Shared.Plugins
 
 namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
-    public class PluginSpec(string name)
+    public class PluginSpec
     {
-        public string Name { get; } = name;
-
-        public override string ToString() => Name;
     }
 
     public class PluginContext(PluginSpec spec, string assemblyDir, string contentDir)

@@ -152,16 +152,12 @@ namespace Finkit.ManicTime.Common.Servers.Repositories
     /// <summary>The host's password store: protects and recovers the passwords that timelines keep.</summary>
     public interface IPE
     {
-        string Encrypt(string password);
-
         string Decrypt(string encryptedPassword);
     }
 
     /// <summary>Stand-in: keeps passwords Base64-encoded (UTF-8); it hides them from a glance, nothing more.</summary>
     public class PasswordStore : IPE
     {
-        public string Encrypt(string password) => Convert.ToBase64String(Encoding.UTF8.GetBytes(password));
-
         public string Decrypt(string encryptedPassword) => Encoding.UTF8.GetString(Convert.FromBase64String(encryptedPassword));
     }
 }

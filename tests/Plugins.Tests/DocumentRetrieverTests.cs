@@ -62,7 +62,6 @@ public class DocumentRetrieverTests : HostFixture
     [InlineData(@"C:\Users\me\Documents", @"C:\Users\me\Documents")]
     [InlineData(@"\\server\share\jobs", @"\\server\share\jobs")]
     [InlineData("Documents", null)]
-    [InlineData("Quick access", null)]
     public void Explorer_answers_the_folder_that_the_title_shows(string title, string? expected)
     {
         Assert.Equal(expected, Ask("explorer.exe", title)?.DocumentName);

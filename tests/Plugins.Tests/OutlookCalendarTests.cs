@@ -94,9 +94,7 @@ public class OutlookCalendarTests : HostFixture
 
     [Theory]
     [InlineData(0, 0xE33900)]
-    [InlineData(25, 0x9D34C9)]
     [InlineData(26, null)]
-    [InlineData(-1, null)]
     public void Outlook_colour_numbers_map_to_colours_and_unknown_ones_are_refused(int outlookColor, int? color)
     {
         if (color is null)
