@@ -65,8 +65,7 @@ namespace Host
                 .OrderBy(f => f, StringComparer.Ordinal)
                 .Select(f => Assembly.Load(AssemblyName.GetAssemblyName(f)))
                 .Select(a => (Assembly: a, Types: LoadableTypes(a)))
-                .Where(p => p.Types.Any(t => Creatable(t) && (typeof(IServiceConfigurator).IsAssignableFrom(t)
-                    || t.IsDefined(typeof(PluginAttribute)) || typeof(ITimelinePluginEntryPoint).IsAssignableFrom(t))))
+                .Where(p => p.Types.Any(t => IsConfigurator(t) || IsPluginClass(t) || IsEntryPoint(t)))
                 .Select(p => (p.Types, Context: new PluginContext(
                     new PluginSpec(),
                     Path.GetDirectoryName(p.Assembly.Location)!,
@@ -74,7 +73,7 @@ namespace Host
                 .ToArray();
 
             foreach (var (types, context) in plugins)
-                foreach (var type in types.Where(t => Creatable(t) && typeof(IServiceConfigurator).IsAssignableFrom(t)))
+                foreach (var type in types.Where(IsConfigurator))
                 {
                     var configurator = (IServiceConfigurator)Create(hostServices, type, context);
                     configurator.ConfigureServices(services);
@@ -84,14 +83,14 @@ namespace Host
             _services = services.BuildServiceProvider();
 
             foreach (var (types, context) in plugins)
-                foreach (var type in types.Where(t => Creatable(t) && t.IsDefined(typeof(PluginAttribute))))
+                foreach (var type in types.Where(IsPluginClass))
                 {
                     _plugins.Add(Create(_services, type, context));
                     _loaded.Add($"plugin {type.FullName}");
                 }
 
             foreach (var (types, context) in plugins)
-                foreach (var type in types.Where(t => Creatable(t) && typeof(ITimelinePluginEntryPoint).IsAssignableFrom(t)))
+                foreach (var type in types.Where(IsEntryPoint))
                 {
                     ((ITimelinePluginEntryPoint)Create(_services, type, context)).Run(GlobalPlugins);
                     GlobalPlugins.CreateAll();
@@ -220,6 +219,12 @@ namespace Host
         }
 
         private static bool Creatable(Type type) => type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters;
+
+        private static bool IsConfigurator(Type type) => Creatable(type) && typeof(IServiceConfigurator).IsAssignableFrom(type);
+
+        private static bool IsPluginClass(Type type) => Creatable(type) && type.IsDefined(typeof(PluginAttribute));
+
+        private static bool IsEntryPoint(Type type) => Creatable(type) && typeof(ITimelinePluginEntryPoint).IsAssignableFrom(type);
 
         private static Type[] LoadableTypes(Assembly assembly)
         {
