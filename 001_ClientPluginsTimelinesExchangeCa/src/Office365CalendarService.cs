@@ -108,18 +108,18 @@ public class Office365CalendarService
 
             if (timeline != null)
             {
-                FillTimelineAuthProps(timeline);
+                await FillTimelineAuthProps(timeline).ConfigureAwait(false);
             }
         }
     }
 
-    private void FillTimelineAuthProps(ExchangeCalendarTimeline timeline)
+    private async Task FillTimelineAuthProps(ExchangeCalendarTimeline timeline)
     {
         timeline.AccessToken = _globCredentials.AccessToken;
         timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
         timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache!.Select(a => (int)a).ToArray();
         timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
-        var savedTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
+        var savedTimeline = await _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).ConfigureAwait(false);
         timeline.Timestamp = savedTimeline.Timestamp;
     }
 }

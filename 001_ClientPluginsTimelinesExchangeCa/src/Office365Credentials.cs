@@ -42,14 +42,14 @@ public class Office365Credentials
         {
             this.ValidUntilUtc = DateTimeOffset.Parse(timeline.ValidUntilUtc!);
         }
-        catch (FormatException)
+        catch (Exception ex) when (ex is FormatException or ArgumentNullException)
         {
             this.ValidUntilUtc = DateTimeOffset.MinValue;
         }
 
         this.AccessToken = timeline.AccessToken;
 
-        this.SerializedTokenCache = timeline.SerializedTokenCache.Select(x => (byte)x).ToArray();
+        this.SerializedTokenCache = timeline.SerializedTokenCache?.Select(x => (byte)x).ToArray();
 
         this.SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
     }

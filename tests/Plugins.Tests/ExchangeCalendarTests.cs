@@ -2,6 +2,7 @@ using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
+using ClientPlugins.Timelines.ExchangeCalendar;
 
 namespace Plugins.Tests;
 
@@ -107,6 +108,10 @@ public class ExchangeCalendarTests : HostFixture
 
         Assert.Contains(message, error.ToString());
     }
+
+    [Fact]
+    public void Credentials_load_from_a_timeline_that_was_never_signed_in()
+        => new Office365Credentials().SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)Timeline(""));
 
     private Timeline EwsTimeline(string password) => Timeline($"""  "username": "me@example.com", "encrypted_password": "{password}" """, "https");
 

@@ -58,13 +58,23 @@ public class ExchangeCalendarService
 		serviceClient.ClientCredentials.UserName.UserName = username;
 		serviceClient.ClientCredentials.UserName.Password = password;
 		
-		return GetItems(serviceClient, new CalendarViewType()
+		try
 		{
-			StartDate = from,
-			EndDate = to,
-			MaxEntriesReturned = 1000,
-			MaxEntriesReturnedSpecified = true,
-		});
+			var items = GetItems(serviceClient, new CalendarViewType()
+			{
+				StartDate = from,
+				EndDate = to,
+				MaxEntriesReturned = 1000,
+				MaxEntriesReturnedSpecified = true,
+			});
+			serviceClient.Close();
+			return items;
+		}
+		catch
+		{
+			serviceClient.Abort();
+			throw;
+		}
 	}
 
 	private static IEnumerable<CalendarItemType> GetItems(ExchangeServicePortTypeClient client, CalendarViewType calendarView)

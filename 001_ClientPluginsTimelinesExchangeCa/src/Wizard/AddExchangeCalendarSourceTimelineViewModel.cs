@@ -191,6 +191,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 silent = true;
                 TestConnection();
+                silent = false;
                 TestConnectionCommand.CanExecute = false;
             }
         }
@@ -369,10 +370,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         protected override void OnCancel()
         {
-            if (cancellationTokenSource != null)
+            var source = cancellationTokenSource;
+            if (source != null)
             {
-                cancellationTokenSource.Cancel();
-                cancellationTokenSource.Dispose();
+                source.Cancel();
+                source.Dispose();
 
                 OnCloseRequested(MessageButtons.Cancel);
             }
