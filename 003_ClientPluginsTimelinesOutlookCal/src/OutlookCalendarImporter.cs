@@ -72,8 +72,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 string dateFilter = @"[MessageClass] = ""IPM.Appointment"" AND ";
-                dateFilter += ("[End] <= \"" + to.ToString("g") + "\" AND ");
-                dateFilter += ("[Start] >= \"" + from.ToString("g") + "\" ");
+                dateFilter += ("[Start] < \"" + to.ToString("g") + "\" AND ");
+                dateFilter += ("[End] > \"" + from.ToString("g") + "\" ");
 
                 foreach (var outlookCal in outlookCalendars)
                 {
@@ -177,6 +177,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         ev = InvokeHelper(outlookItems, "GetNext", BindingFlags.InvokeMethod, null);
                     }
 
+                    Marshal.ReleaseComObject(outlookItems);
                     Marshal.ReleaseComObject(calendarItems);
                     Marshal.ReleaseComObject(folder);
                 }
@@ -207,8 +208,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 objOutlookApp = Activator.CreateInstance(outlookType)!;
-                var outlookNamespace = InvokeHelper(objOutlookApp, "GetNamespace", BindingFlags.GetProperty, [])!;
-                var calendarItems = InvokeHelper(outlookNamespace, "GetDefaultFolder", BindingFlags.GetProperty, [])!;
+                var outlookNamespace = InvokeHelper(objOutlookApp, "GetNamespace", BindingFlags.InvokeMethod, ["MAPI"])!;
+                var calendarItems = InvokeHelper(outlookNamespace, "Folders", BindingFlags.GetProperty, [])!;
                 List<OutlookCalendarFolder> folders = new();
                 GetAllFolders(folders, "", calendarItems, 0);
                 Marshal.ReleaseComObject(outlookNamespace);
