@@ -129,11 +129,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
                 catch (OperationCanceledException)
                 {
+                    return;
                 }
                 catch (Exception ex)
                 {
                     credential = null;
                     Error = ex;
+                    ConnectionStatusVisible = true;
+                    return;
                 }
                 finally
                 {
@@ -164,7 +167,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!canExecute)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Google"] : State.EditedTimeline.DisplayName;
-                await LoadCalendarListAsync();
+                try
+                {
+                    await LoadCalendarListAsync();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
             AuthorizeCommand.CanExecute = canExecute;
         }
@@ -208,7 +218,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Timeline"];
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
 
-            var calendarsToShow = CalendarList.Where(x => x.IsChecked).ToArray();
+            var calendarsToShow = CalendarList?.Where(x => x.IsChecked).ToArray() ?? [];
 
             if (!calendarsToShow.Any())
             {
