@@ -44,6 +44,7 @@ public class DocumentRetrieverTests : HostFixture
 
         Assert.Equal(Path.Combine(@"C:\jobs", "Plan A.pdf"), document.DocumentName);
         Assert.Equal("Plan A.pdf", document.DocumentGroupName);
+        Assert.Equal("Site B.pdf", Ask("Revu.exe", "Site B - Markups Modified", 20).DocumentGroupName);
         Assert.Null(Ask("Revu.exe", "Bluebeam Revu - Unknown", 20));
         Assert.Null(Ask("Revu.exe", "Bluebeam Revu - Plan A"));
         Assert.Null(Ask("Acrobat.exe", "Bluebeam Revu - Plan A", 20));

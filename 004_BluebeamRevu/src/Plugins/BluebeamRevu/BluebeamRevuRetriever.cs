@@ -79,8 +79,8 @@ namespace Plugins.BluebeamRevu
 			if (string.IsNullOrEmpty(windowTitle)) { return null; }
 
 			const string regex = " - (.*)";
-			return MatchGroup(regex, windowTitle)
-				   ?? MatchGroup($"^(.*) - (Markups Modified|Changemark Saved)", windowTitle);
+			return MatchGroup($"^(.*) - (Markups Modified|Changemark Saved)", windowTitle)
+				   ?? MatchGroup(regex, windowTitle);
 		}
 
 		private void ReadRecentDocuments(int majorPart)
