@@ -77,12 +77,15 @@ namespace Plugins.CustomTitle
 
         void DirectWatcherOnCHanged(object sender, FileSystemEventArgs e)
         {
+            bool watched;
             lock (_sync)
             {
-                if (_directWatcher != null && string.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
-                {
-                    SendChanged();
-                }
+                watched = _directWatcher != null;
+            }
+
+            if (watched && string.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
+            {
+                SendChanged();
             }
         }
 
