@@ -14,36 +14,36 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     public class ExchangeCalendarActivityFetcher : IActivityFetcher
     {
-        private readonly global::Finkit.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory;
-        private readonly Office365Credentials cxt;
-        private readonly Office365CalendarService svc;
-        private readonly global::Finkit.ManicTime.Common.Servers.Repositories.IPE repo;
-        private readonly global::Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings cfg;
+        private readonly ITimelineEntityFactory timelineEntityFactory;
+        private readonly Office365Credentials credentials;
+        private readonly Office365CalendarService office365CalendarService;
+        private readonly IPE passwordStore;
+        private readonly GlobalAppSettings globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE passwordStore,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
-            cxt = credentials;
-            cfg = globalAppSettings;
-            svc = office365CalenderService;
-            repo = iIpe;
+            this.credentials = credentials;
+            this.globalAppSettings = globalAppSettings;
+            this.office365CalendarService = office365CalendarService;
+            this.passwordStore = passwordStore;
         }
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
             DefaultNodeBehavior defaultNodeBehavior)
         {
             foreach (Activity activity in ExchangeCalendarService.GetActivities(
-                cxt,
+                credentials,
                 timeline,
                 startDate,
                 endDate,
                 null,
-                default, svc, repo, cfg, () => timelineEntityFactory.Create<Group>(timeline),
+                default, office365CalendarService, passwordStore, globalAppSettings, () => timelineEntityFactory.Create<Group>(timeline),
                 () => timelineEntityFactory.Create<Activity>(timeline)).OrderBy(a=>a.EndTime))
             {
                 yield return activity;

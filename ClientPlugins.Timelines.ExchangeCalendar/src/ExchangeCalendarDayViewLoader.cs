@@ -14,24 +14,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 public class ExchangeCalendarDayViewLoader : IDayViewLoader
 {
-    private readonly Finkit.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory;
-    private readonly Office365Credentials cxt;
-    private readonly Office365CalendarService svc;
-    private readonly Finkit.ManicTime.Common.Servers.Repositories.IPE repo;
-    private readonly Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings cfg;
+    private readonly ITimelineEntityFactory timelineEntityFactory;
+    private readonly Office365Credentials credentials;
+    private readonly Office365CalendarService office365CalendarService;
+    private readonly IPE passwordStore;
+    private readonly GlobalAppSettings globalAppSettings;
 
     public ExchangeCalendarDayViewLoader(
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE passwordStore,
         GlobalAppSettings globalAppSettings)
     {
         this.timelineEntityFactory = timelineEntityFactory;
-        cxt = credentials;
-        cfg = globalAppSettings;
-        svc = office365CalenderService;
-        repo = iIpe;
+        this.credentials = credentials;
+        this.globalAppSettings = globalAppSettings;
+        this.office365CalendarService = office365CalendarService;
+        this.passwordStore = passwordStore;
     }
 
     public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime,
@@ -47,8 +47,8 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                 foreach (Timeline timeline in timelinesWithTimestamps.Keys)
                 {
                     var activities = ExchangeCalendarService.GetActivities(
-                        cxt,
-                        timeline, fromLocalTime, toLocalTime, null, default, svc, repo, cfg,
+                        credentials,
+                        timeline, fromLocalTime, toLocalTime, null, default, office365CalendarService, passwordStore, globalAppSettings,
                         () => timelineEntityFactory.Create<Group>(timeline),
                         () => timelineEntityFactory.Create<Activity>(timeline));
                     dayViewLoadResults[timeline] =

@@ -21,7 +21,7 @@ public static class ExchangeCalendarImporter
         Func<Activity> getNewActivity,
         DateTime from,
         DateTime to,
-        Office365CalendarService office365CalenderService,
+        Office365CalendarService office365CalendarService,
         Func<string, string> decryptPassword,
         TimeSpan dayStartShift)
     {
@@ -29,7 +29,7 @@ public static class ExchangeCalendarImporter
         {
             var exchangeCalendarItemTypes = ExchangeCalendarService.GetCalendarItems((string)email, decryptPassword((string)encryptedPassword), from.AddDays(-1), to.AddDays(1)).ToArray();
 
-            return GetEventsForEsoTimeline(getNewActivity, getNewGroup, exchangeCalendarItemTypes, from, to, dayStartShift);
+            return GetEventsForLegacyTimeline(getNewActivity, getNewGroup, exchangeCalendarItemTypes, from, to, dayStartShift);
         }
 
         if (timeline.AccessToken == null)
@@ -37,8 +37,8 @@ public static class ExchangeCalendarImporter
             throw new Exception("Unhandled timeline type properties");
         }
 
-        var calendarWithItemsList = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
-        var office365TimeZone = office365CalenderService.GetTimezoneSetting(timeline).Result;
+        var calendarWithItemsList = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
+        var office365TimeZone = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
         return GetEventsForModernTimeline(getNewActivity, getNewGroup, calendarWithItemsList, from, to, dayStartShift, office365TimeZone, timeline.SelectedCalendars.IsNullOrEmpty());
     }
@@ -117,7 +117,7 @@ public static class ExchangeCalendarImporter
         return group;
     }
 
-    private static Activity[] GetEventsForEsoTimeline(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarItemType[] items, DateTime from, DateTime to, TimeSpan dayStartShift)
+    private static Activity[] GetEventsForLegacyTimeline(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarItemType[] items, DateTime from, DateTime to, TimeSpan dayStartShift)
     {
         var activityList = new List<Activity>();
         var group = getNewGroup();

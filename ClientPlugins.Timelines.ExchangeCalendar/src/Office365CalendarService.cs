@@ -51,9 +51,7 @@ public class Office365CalendarService
     {
         await AuthenticateTimeline(timeline).ConfigureAwait(false);
 
-        var l = await _dataAccessApi.GetCalendars(_globCredentials.AccessToken).ConfigureAwait(false);
-        
-        return l;
+        return await _dataAccessApi.GetCalendars(_globCredentials.AccessToken).ConfigureAwait(false);
     }
 
 
@@ -80,9 +78,7 @@ public class Office365CalendarService
     {
         await AuthenticateTimeline(timeline).ConfigureAwait(false);
 
-        var l = await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(false);
-
-        return l;
+        return await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(false);
     }
 
     private readonly DataAccessApi _dataAccessApi;

@@ -16,7 +16,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 public class ExchangeCalendarService
 {
 	public static Activity[] GetActivities(Office365Credentials credentials, Timeline timeline, DateTime from, DateTime to, string query,
-		DefaultNodeBehavior defaultNodeBehavior, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings,
+		DefaultNodeBehavior defaultNodeBehavior, Office365CalendarService office365CalendarService, IPE passwordStore, GlobalAppSettings globalAppSettings,
 		Func<Group> getNewGroup, Func<Activity> getNewActivity)
 	{
 		var exchangeCalendarTimeline = (ExchangeCalendarTimeline) timeline;
@@ -24,11 +24,11 @@ public class ExchangeCalendarService
 			credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
 
 		return ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, getNewGroup, getNewActivity, from, to, office365CalendarService,
-			ipe.Decrypt, globalAppSettings.GetSnapshot().GetDayStartShift());
+			passwordStore.Decrypt, globalAppSettings.GetSnapshot().GetDayStartShift());
 	}
 
 	public static IEnumerable<Activity> GetActivities(Office365Credentials credentials, Timeline timeline, int startDate, int endDate, string query,
-		DefaultNodeBehavior defaultNodeBehavior, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings,
+		DefaultNodeBehavior defaultNodeBehavior, Office365CalendarService office365CalendarService, IPE passwordStore, GlobalAppSettings globalAppSettings,
 		Func<Group> getNewGroup, Func<Activity> getNewActivity)
 	{
 		TimeSpan dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
@@ -36,7 +36,7 @@ public class ExchangeCalendarService
 		for (var day = endDate; day >= startDate; day--)
 		{
 			foreach (var activity in GetActivities(credentials, timeline, day.AsStartDateTime(dayStartShift), day.AsEndDateTime(dayStartShift),
-				query, defaultNodeBehavior, office365CalendarService, ipe, globalAppSettings, getNewGroup, getNewActivity))
+				query, defaultNodeBehavior, office365CalendarService, passwordStore, globalAppSettings, getNewGroup, getNewActivity))
 				yield return activity;
 		}
 	}
@@ -79,17 +79,17 @@ public class ExchangeCalendarService
 
 	private static IEnumerable<CalendarItemType> GetItems(ExchangeServicePortTypeClient client, CalendarViewType calendarView)
 	{
-		var request1 = new FindItemType();
+		var request = new FindItemType();
         
-		request1.ParentFolderIds = new DistinguishedFolderIdType[1] { new DistinguishedFolderIdType() };
-		((DistinguishedFolderIdType) request1.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
+		request.ParentFolderIds = new DistinguishedFolderIdType[1] { new DistinguishedFolderIdType() };
+		request.ParentFolderIds[0].Id = DistinguishedFolderIdNameType.calendar;
 
-		request1.ItemShape = new ItemResponseShapeType { BaseShape = DefaultShapeNamesType.Default };
-		request1.Traversal = ItemQueryTraversalType.Shallow;
+		request.ItemShape = new ItemResponseShapeType { BaseShape = DefaultShapeNamesType.Default };
+		request.Traversal = ItemQueryTraversalType.Shallow;
 
-		request1.Item = calendarView;
+		request.Item = calendarView;
 
-		var response = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, request1));
+		var response = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, request));
 
 		if (response.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
 		{
@@ -98,7 +98,7 @@ public class ExchangeCalendarService
 				response.FindItemResponse1.ResponseMessages.Items[0].MessageText));
 		}
 
-		var itemArray = (ArrayOfRealItemsType) ((FindItemResponseMessageType) response.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;
+		var itemArray = ((FindItemResponseMessageType) response.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;
 
 		if (itemArray.Items == null)
 			return Enumerable.Empty<CalendarItemType>();

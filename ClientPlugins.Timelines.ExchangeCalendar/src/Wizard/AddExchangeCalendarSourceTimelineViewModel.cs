@@ -22,7 +22,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly Office365Authentication authentication;
         private readonly Office365Credentials credentials;
         
-        private readonly Office365CalendarService  office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
         private bool silent;
         private string updateInterval;
         private string title;
@@ -159,12 +159,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory,
             Office365Credentials credentials, Office365Authentication authentication,
-            Office365CalendarService office365CalenderService)
+            Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
             this.credentials = credentials;
             this.authentication = authentication;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
             Name = Translation.Current["Plugin.ExchangeCalendar.DisplayName"]; 
             Title = Translation.Current["Plugin.ExchangeCalendar.DisplayName"];
             UpdateInterval = "3600"; //in seconds
@@ -240,7 +240,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             var timeline = (ExchangeCalendarTimeline) State.EditedTimeline;
 
-            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
+            CalendarList = await office365CalendarService.GetCalendarViewModelItems();
 
             if (timeline != null)
             {
