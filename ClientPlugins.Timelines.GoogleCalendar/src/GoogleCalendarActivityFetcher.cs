@@ -53,8 +53,8 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
 				() => _timelineEntityFactory.Create<Group>(timeline),
 				() => _timelineEntityFactory.Create<Activity>(timeline),
 				googleCalendarTimeline.CalendarsToShow,
-				day.AsStartDateTime((TimeSpan)dayStartShift),
-				day.AsEndDateTime((TimeSpan)dayStartShift));
+				day.AsStartDateTime(dayStartShift),
+				day.AsEndDateTime(dayStartShift));
 
 			// ManicTime expects descending order of activities here
 			foreach (var activity in events.OrderByDescending(a => a.EndTime))

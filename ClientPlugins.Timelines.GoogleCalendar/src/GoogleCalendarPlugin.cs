@@ -61,9 +61,8 @@ public class GoogleCalendarImporter
                         activity.SourceId = $"{group.GroupId}:{a.Id}";
                         activity.DisplayName = a.Summary + (string.IsNullOrEmpty(a.Location) ? "" : $" ({a.Location})");
                         activity.Group = group;
-                        var description = a.Description;
-                        activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, description);
-                        activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, description);
+                        activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, a.Description);
+                        activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, a.Description);
                         if (a.IsAllDay == false)
                         {
                             activity.StartTime = from > a.StartTime.DateTime ? from : a.StartTime.DateTime;

@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private readonly FileDataStore _dataStore;
         private readonly string _secret = "YOUR_CLIENT_SECRET";
 
-        private readonly string _CliendId =
+        private readonly string _clientId =
             "YOUR_CLIENT_ID.apps.googleusercontent.com";
 
         public IDictionary<string, ColorDefinition> CalendarColors { get; set; }
@@ -45,15 +45,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             try
             {
-                var secrets = new ClientSecrets {ClientId = _CliendId, ClientSecret = _secret};
+                var secrets = new ClientSecrets {ClientId = _clientId, ClientSecret = _secret};
                 string[] scopes = {CalendarService.Scope.CalendarReadonly};
 
                 // timelineKey is the user key the token is stored under, so each timeline keeps
                 // its own sign-in. A key with no stored token starts the browser consent flow.
-                var credentials = await GoogleWebAuthorizationBroker
+                return await GoogleWebAuthorizationBroker
                     .AuthorizeAsync(secrets, scopes, timelineKey,
                         cancellationToken, _dataStore).ConfigureAwait(false);
-                return credentials;
             }
             catch (ArgumentException ex)
             {

@@ -183,7 +183,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// <remarks>Always final page.</remarks>
         public override async Task<bool> CanMoveToNextPage()
         {
-            return await Task.Factory.StartNew(() => InvokeGetCalendarId());
+            return await Task.Factory.StartNew(() => InvokeSaveTimeline());
         }
 
         private async Task<bool> LoadCredentialsAsync(CancellationToken cancellationToken)
@@ -195,7 +195,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// <summary>
         /// Saves the timeline.
         /// </summary>
-        private bool GetCalendarId()
+        private bool SaveTimeline()
         {
             ConnectionStatusVisible = false;
 
@@ -274,9 +274,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             CalendarListVisible = true;
         }
 
-        private bool InvokeGetCalendarId()
+        private bool InvokeSaveTimeline()
         {
-            return Application.Current.Dispatcher.Invoke(() => GetCalendarId());
+            return Application.Current.Dispatcher.Invoke(() => SaveTimeline());
         }
     }
 }
