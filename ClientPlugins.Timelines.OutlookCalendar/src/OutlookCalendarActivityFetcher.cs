@@ -46,8 +46,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var outlookTimeline = (OutlookCalendarTimeline)timeline;
 
                 // Convert date numbers to actual local-times
-                var fromTime = Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift);
-                var toTime   = Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartShift);
+                var fromTime = Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift);
+                var toTime   = Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift);
 
                 // Import actual events
                 var importedActivities = OutlookCalendarImporter.GetEvents(
@@ -57,7 +57,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     () => timelineEntityFactory.Create<Activity>(outlookTimeline),
                     fromTime,
                     toTime,
-                    (TimeSpan)dayStartShift);
+                    dayStartShift);
 
                 // Sort by end time descending.
                 foreach (var activity in importedActivities.OrderByDescending(a => a.EndTime))

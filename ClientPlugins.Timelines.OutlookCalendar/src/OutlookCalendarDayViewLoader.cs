@@ -67,7 +67,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                             () => timelineEntityFactory.Create<Activity>(outlookTimeline),
                                             fromLocalTime,
                                             toLocalTime,
-                                            (TimeSpan)dayStartShift);
+                                            dayStartShift);
 
                                         return new DayViewLoadResult(importedActivities,
                                             new Folder[] { },

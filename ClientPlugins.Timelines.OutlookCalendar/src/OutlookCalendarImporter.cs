@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var outlookNamespace = InvokeHelper(objOutlookApp!, "GetNamespace", BindingFlags.InvokeMethod, ["MAPI"])!;
                 var activities = new List<Activity>();
                 var allGroups = new OutlookGroups();
-                var categories = InvokeHelper(objOutlookApp!, "Session", BindingFlags.GetProperty, [])!;
+                var session = InvokeHelper(objOutlookApp!, "Session", BindingFlags.GetProperty, [])!;
                 IEnumerable? outlookCategories = null;
                 try
                 {
@@ -82,7 +82,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             StringResolver.GetString(21458),
                             BindingFlags.InvokeMethod,
                             [ConstantPool.GetInt(76)])!
-                        : InvokeHelper(categories,
+                        : InvokeHelper(session,
                             "GetFolderFromID",
                             BindingFlags.InvokeMethod,
                             [outlookCal.OutlookCalendarId])!;
@@ -183,7 +183,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 Marshal.ReleaseComObject(outlookNamespace);
-                Marshal.ReleaseComObject(categories);
+                Marshal.ReleaseComObject(session);
 
                 return activities.ToArray();
             }
@@ -209,11 +209,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 objOutlookApp = Activator.CreateInstance(outlookType)!;
                 var outlookNamespace = InvokeHelper(objOutlookApp, "GetNamespace", BindingFlags.InvokeMethod, ["MAPI"])!;
-                var calendarItems = InvokeHelper(outlookNamespace, "Folders", BindingFlags.GetProperty, [])!;
+                var rootFolders = InvokeHelper(outlookNamespace, "Folders", BindingFlags.GetProperty, [])!;
                 List<OutlookCalendarFolder> folders = new();
-                GetAllFolders(folders, "", calendarItems, 0);
+                GetAllFolders(folders, "", rootFolders, 0);
                 Marshal.ReleaseComObject(outlookNamespace);
-                Marshal.ReleaseComObject(calendarItems);
+                Marshal.ReleaseComObject(rootFolders);
                 return folders;
             }
             finally
@@ -264,7 +264,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             }
         }
 
-        private static object? InvokeHelper(object cb, string name, BindingFlags bindingAttr, params object[]? args)
-            => cb.GetType().InvokeMember(name, bindingAttr, null, cb, args);
+        private static object? InvokeHelper(object target, string name, BindingFlags bindingAttr, params object[]? args)
+            => target.GetType().InvokeMember(name, bindingAttr, null, target, args);
     }
 }

@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static System.Formats.Asn1.AsnWriter;
 using System.Collections;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
@@ -48,7 +47,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var settings = await _appSettingsProvider.Fetch<DynamicSettings>(SettingsScope.Local);
                 var dayStartShift = settings.GetDayStartShift();
                 try {
-                    var events = OutlookCalendarImporter.GetEvents((List<OutlookCalendar>)outlookCalendarTimeline.OutlookCalendars,
+                    var events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars,
                         outlookCalendarTimeline.UseCategories,
                         () => _timelineEntityFactory.Create<Group>(timeline),
                         () => _timelineEntityFactory.Create<Activity>(timeline),

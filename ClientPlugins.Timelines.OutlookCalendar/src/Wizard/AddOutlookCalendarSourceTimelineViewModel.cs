@@ -192,8 +192,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline editedTimeline;
                 if (State.EditedTimeline == null)
                 {
-                    editedTimeline = (OutlookCalendarTimeline)_timelineFactory.Create("OutlookSource", "OutlookSource");
-                    editedTimeline.SourceTypeName = "OutlookSource";
+                    editedTimeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarHistoryLog.SourceTypeName, OutlookCalendarHistoryLog.SourceTypeName);
+                    editedTimeline.SourceTypeName = OutlookCalendarHistoryLog.SourceTypeName;
                 }
                 else
                     editedTimeline = (OutlookCalendarTimeline)State.EditedTimeline;
@@ -205,7 +205,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                     () => _timelineEntityFactory.Create<Activity>(editedTimeline),
                     Clock.Now().Date,
                     Clock.Now().AddDays(1).Date,
-                    (TimeSpan)_globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
+                    _globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
                 editedTimeline.OutlookCalendars = calendars;
                 editedTimeline.UseCategories = UseCategories;
                 editedTimeline.SourceAddress = "";
