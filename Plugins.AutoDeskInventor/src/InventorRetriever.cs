@@ -36,11 +36,10 @@ namespace Plugins.AutoDeskInventor
                     return null;
                 }
 
-                var documentInfo1 = new DocumentInfo();
-                documentInfo1.DocumentGroupName = Path.GetFileName(activeDocumentName);
-                documentInfo1.DocumentName = activeDocumentName;
-                documentInfo1.DocumentType = "InventorDocument";
-                documentInfo = documentInfo1;
+                documentInfo = new DocumentInfo();
+                documentInfo.DocumentGroupName = Path.GetFileName(activeDocumentName);
+                documentInfo.DocumentName = activeDocumentName;
+                documentInfo.DocumentType = "InventorDocument";
 
             }
             finally

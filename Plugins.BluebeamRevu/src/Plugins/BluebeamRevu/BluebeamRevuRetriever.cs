@@ -46,26 +46,25 @@ namespace Plugins.BluebeamRevu
 
 			try
 			{
-				var ttl = GetDocumentPathFromTitle(application.WindowTitle);
-				if (ttl is null)
+				var documentName = GetDocumentPathFromTitle(application.WindowTitle);
+				if (documentName is null)
 				{
 					return null;
 				}
 
 				ReadRecentDocuments(application.ProductMajorPart.Value);
 
-				var recentDocs = _recentDocumentItemDictionary
+				var recentDocument = _recentDocumentItemDictionary
 					.GetValueOrDefault(application.ProductMajorPart.Value)
-					?.GetValueOrDefault(ttl.TrimEnd('.'));
+					?.GetValueOrDefault(documentName.TrimEnd('.'));
 
-				if (recentDocs is null)
+				if (recentDocument is null)
 				{
-					ApplicationLog.WriteInfo($"Recent Document '{ttl}' NOT FOUND.");
+					ApplicationLog.WriteInfo($"Recent Document '{documentName}' NOT FOUND.");
 					return null;
 				}
 
-				var searchableDocument = recentDocs;
-				return ToDocumentInfo(searchableDocument);
+				return ToDocumentInfo(recentDocument);
 			}
 			catch (Exception ex)
 			{
@@ -118,18 +117,18 @@ namespace Plugins.BluebeamRevu
 			}
 		}
 
-		private DocumentRecord[] ReadList(FileInfo destinationViewerCommandHistoryFile)
+		private DocumentRecord[] ReadList(FileInfo recentDocumentListFile)
 		{
 			try
 			{
-				using var file = destinationViewerCommandHistoryFile.OpenRead();
+				using var file = recentDocumentListFile.OpenRead();
 				using var reader = new BinaryReader(file, Encoding.UTF8);
 				return DocumentReader.ReadDocuments(reader);
 			}
 			catch (Exception ex)
 			{
 				ApplicationLog.WriteError(
-					$"Failed to read '{destinationViewerCommandHistoryFile.FullName}'",
+					$"Failed to read '{recentDocumentListFile.FullName}'",
 					ex
 				);
 				return [];
