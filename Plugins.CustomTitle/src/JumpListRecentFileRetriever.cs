@@ -44,8 +44,8 @@ namespace Plugins.CustomTitle
                 Init();
         }
 
-        // Flag: the jump lists could be read, so the answer may be cached (a missing path then counts as a retry).
-        public (string? Path, bool Flag) GetRecentFilePathDocument(string title, int processId)
+        // JumpListsRead: the jump lists could be read, so the answer may be cached (a missing path then counts as a retry).
+        public (string? Path, bool JumpListsRead) GetRecentFilePathDocument(string title, int processId)
         {
             try
             {
@@ -105,7 +105,7 @@ namespace Plugins.CustomTitle
                     .Select(e => new { AutoDestList = e, d.AutomaticDestination.AppId.AppId }))
                 .Where(d => d.AutoDestList.Path.Contains(containingText, StringComparison.InvariantCultureIgnoreCase));
 
-            var matchesExpression = entryDetails
+            var matches = entryDetails
                 .Select(e =>
                 {
                     try
@@ -121,7 +121,7 @@ namespace Plugins.CustomTitle
                 .Where(e => e is not null)
                 .OrderByDescending(e => e!.Timestamp)
                 .ToArray();
-            var match = matchesExpression
+            var match = matches
                 .FirstOrDefault(t => IsDirectChildPath(t!.Title, containingText));
 
             return (match?.AppId, match?.Path, match?.Timestamp);
@@ -136,8 +136,8 @@ namespace Plugins.CustomTitle
                 if (existing is not null && recentDestination.LastWriteTime <= existing.Timestamp)
                     continue;
 
-                var load = JumpList.JumpList.LoadAutoJumplist(recentDestination.SourceFile);
-                _automaticDestinations[recentDestination.AppId] = new AutomaticDestinationWithTimestamp(load, recentDestination.LastWriteTime);
+                var jumpList = JumpList.JumpList.LoadAutoJumplist(recentDestination.SourceFile);
+                _automaticDestinations[recentDestination.AppId] = new AutomaticDestinationWithTimestamp(jumpList, recentDestination.LastWriteTime);
             }
 
             var outdatedDestinations = _automaticDestinations.Values
