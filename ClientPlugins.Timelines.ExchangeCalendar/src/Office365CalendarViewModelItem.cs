@@ -81,6 +81,6 @@ public class Office365CalendarViewModelItem : INotifyPropertyChanged
 
     protected void OnPropertyChanged(string propertyName)
     {
-        this.PropertyChanged?.Invoke((object)this, new PropertyChangedEventArgs(propertyName));
+        this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }
