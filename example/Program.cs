@@ -1,4 +1,4 @@
-// The start: loads the plugins through the host stand-in's loader and runs one host action.
+// A console stand-in for the host: loads the plugins through the host stand-in's loader and runs one host action.
 using System.Globalization;
 using Finkit.ManicTime.Plugins.Activities;
 using Host;
